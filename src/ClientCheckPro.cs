@@ -345,4 +345,29 @@ internal static class LicenseForm {
         return li.Error;
     }
 }
+
+// ---------------------------------------------------------------------------
+//  Programmstart: Lizenzbedingungen, dann Lizenz oder Testzeitraum
+// ---------------------------------------------------------------------------
+internal static class Program {
+    public static string AppDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ClientCheckPro"); } }
+
+    [STAThread]
+    public static void Main() {
+        Application.EnableVisualStyles();
+        if (!Licensing.EulaAccepted()) {
+            string eula;
+            using (StreamReader r = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream("ClientCheckPro.Lizenzbedingungen.txt"))) eula = r.ReadToEnd();
+            if (!EulaForm.Show(eula)) return;
+            Licensing.AcceptEula();
+        }
+        LicenseInfo li = Licensing.Find();
+        if (li != null && li.Valid) return;
+        // A tampered stamp gives MinValue, which has always passed.
+        DateTime end = Licensing.TrialEnd();
+        bool trial = DateTime.Now < end;
+        string status = LicenseForm.Describe(li) + "\n" + (trial ? "Der Testzeitraum endet am " + end.ToString("dd.MM.yyyy") + "." : "Der Testzeitraum ist abgelaufen.");
+        LicenseForm.Show(status, true, trial, trial ? "Weiter testen" : null);
+    }
+}
 }
