@@ -363,7 +363,7 @@ internal static class Program {
         }
         LicenseInfo li = Licensing.Find();
         if (li != null && li.Valid) return;
-        // A tampered stamp gives MinValue, which has always passed.
+        // A tampered stamp gives MinValue, which always lies in the past and so ends the trial.
         DateTime end = Licensing.TrialEnd();
         bool trial = DateTime.Now < end;
         string status = LicenseForm.Describe(li) + "\n" + (trial ? "Der Testzeitraum endet am " + end.ToString("dd.MM.yyyy") + "." : "Der Testzeitraum ist abgelaufen.");
